@@ -21,9 +21,7 @@ namespace ConsoleClient
       {
         beginQuote = str.IndexOf('"', beginQuote) + 1;
         if (beginQuote == 0) break;
-        // Searching from beginQuote + 1 means an empty string "" skips to the next quote and
-        // swallows the text between tokens.
-        endQuote = str.IndexOf('"', beginQuote + 1) - 1;
+        endQuote = str.IndexOf('"', beginQuote) - 1;
         string file = str.Substring(beginQuote, endQuote - beginQuote + 1);
         fileList.Add(file);
         beginQuote = endQuote + 2;
@@ -80,36 +78,38 @@ namespace ConsoleClient
 
       if (fileNum < 0)
         fileNum = 0;
-      // With an empty list this clamps fileNum to -1, and fileList[fileNum] then throws.
       if (fileNum > fileList.Count() - 1)
         fileNum = fileList.Count() - 1;
 
-      string uri = "http://localhost:9414/api/Files/";
-      GetRequest.Method = HttpMethod.Get;
-      // The server is asked for the file by its index, so the order of the listed names must match
-      // the server's numbering.
-      GetRequest.RequestUri = new Uri(uri + fileNum.ToString());
+      if (fileList.Count() > 0)
+      {
+        string uri = "http://localhost:9414/api/Files/";
+        GetRequest.Method = HttpMethod.Get;
+        // The server is asked for the file by its index, so the order of the listed names must match
+        // the server's numbering.
+        GetRequest.RequestUri = new Uri(uri + fileNum.ToString());
 
-      var task3 = httpClient.GetStreamAsync(GetRequest.RequestUri);
+        var task3 = httpClient.GetStreamAsync(GetRequest.RequestUri);
 
-      string file1 = fileList[fileNum];
-      Console.Write("\n  Retrieving: {0}", file1);
+        string file1 = fileList[fileNum];
+        Console.Write("\n  Retrieving: {0}", file1);
 
-      // Write Retrieved File to Directory and display 
-      // file specified
+        // Write Retrieved File to Directory and display 
+        // file specified
 
-      Stream strm = task3.Result;
-      FileStream fs = new FileStream(PathInsideFolder("../../RecievedFiles/", file1), FileMode.Create, FileAccess.ReadWrite);
-      strm.CopyTo(fs);
-      // The written file is read back from the start to print it; the stream is opened ReadWrite
-      // for this.
-      fs.Seek(0, SeekOrigin.Begin);
-      StreamReader rdr = new StreamReader(fs);
-      string text = rdr.ReadToEnd();
+        Stream strm = task3.Result;
+        FileStream fs = new FileStream(PathInsideFolder("../../RecievedFiles/", file1), FileMode.Create, FileAccess.ReadWrite);
+        strm.CopyTo(fs);
+        // The written file is read back from the start to print it; the stream is opened ReadWrite
+        // for this.
+        fs.Seek(0, SeekOrigin.Begin);
+        StreamReader rdr = new StreamReader(fs);
+        string text = rdr.ReadToEnd();
 
-      Console.Write("\n\n{0}\n\n", text);
-      rdr.Close();
-      fs.Close();
+        Console.Write("\n\n{0}\n\n", text);
+        rdr.Close();
+        fs.Close();
+      }
 
       // Post Request 
 
