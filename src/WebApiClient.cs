@@ -22,6 +22,7 @@ namespace ConsoleClient
         beginQuote = str.IndexOf('"', beginQuote) + 1;
         if (beginQuote == 0) break;
         endQuote = str.IndexOf('"', beginQuote) - 1;
+        if (endQuote < 0) break;
         string file = str.Substring(beginQuote, endQuote - beginQuote + 1);
         fileList.Add(file);
         beginQuote = endQuote + 2;
@@ -97,8 +98,8 @@ namespace ConsoleClient
         // Write Retrieved File to Directory and display 
         // file specified
 
-        Stream strm = task3.Result;
-        FileStream fs = new FileStream(PathInsideFolder("../../RecievedFiles/", file1), FileMode.Create, FileAccess.ReadWrite);
+        using Stream strm = task3.Result;
+        using FileStream fs = new FileStream(PathInsideFolder("../../RecievedFiles/", file1), FileMode.Create, FileAccess.ReadWrite);
         strm.CopyTo(fs);
         // The written file is read back from the start to print it; the stream is opened ReadWrite
         // for this.
@@ -137,6 +138,12 @@ namespace ConsoleClient
               {
                 // The reply is printed from the continuation, so the ReadKey below keeps the
                 // process alive until it arrives.
+                form.Dispose();
+                if (!task4.IsCompletedSuccessfully)
+                {
+                  Console.Write("\n  upload failed: {0}", task4.Exception?.InnerException.Message ?? "canceled");
+                  return;
+                }
                 Console.Write("\n  status: {0}", task4.Result.ReasonPhrase);
                 if (task4.Result.IsSuccessStatusCode)
                 {
