@@ -48,17 +48,17 @@ namespace ConsoleClient
     [STAThreadAttribute]
     static void Main(string[] args)
     {
-      HttpRequestMessage GetRequest = new HttpRequestMessage();
+      HttpRequestMessage request = new HttpRequestMessage();
       MultipartFormDataContent form = new MultipartFormDataContent();
 
       // Get FileNames
 
-      GetRequest.Method = HttpMethod.Get;
-      GetRequest.Content = null;
-      GetRequest.RequestUri = new Uri("http://localhost:9414/api/Files");
+      request.Method = HttpMethod.Get;
+      request.Content = null;
+      request.RequestUri = new Uri("http://localhost:9414/api/Files");
 
       HttpClient httpClient = new HttpClient();
-      var task1 = httpClient.SendAsync(GetRequest);
+      var task1 = httpClient.SendAsync(request);
       var response = task1.Result;
 
       var content = response.Content;
@@ -85,12 +85,12 @@ namespace ConsoleClient
       if (fileList.Count() > 0)
       {
         string uri = "http://localhost:9414/api/Files/";
-        GetRequest.Method = HttpMethod.Get;
+        request.Method = HttpMethod.Get;
         // The server is asked for the file by its index, so the order of the listed names must match
         // the server's numbering.
-        GetRequest.RequestUri = new Uri(uri + fileNum.ToString());
+        request.RequestUri = new Uri(uri + fileNum.ToString());
 
-        var task3 = httpClient.GetStreamAsync(GetRequest.RequestUri);
+        var task3 = httpClient.GetStreamAsync(request.RequestUri);
 
         string file1 = fileList[fileNum];
         Console.Write("\n  Retrieving: {0}", file1);
@@ -115,7 +115,7 @@ namespace ConsoleClient
       // Post Request 
 
       string directory = "../../SendFiles/";
-      GetRequest = new HttpRequestMessage();
+      request = new HttpRequestMessage();
       form = new MultipartFormDataContent();
 
       Console.Write("\n  Posting files:");
@@ -127,13 +127,13 @@ namespace ConsoleClient
         form.Add(new StreamContent(fs3), "file", file2);
         Console.Write("\n    {0}", Path.GetFileName(file2));
       }
-      GetRequest.Method = HttpMethod.Post;
-      GetRequest.Content = form;
-      GetRequest.RequestUri = new Uri("http://localhost:9414/api/files/");
+      request.Method = HttpMethod.Post;
+      request.Content = form;
+      request.RequestUri = new Uri("http://localhost:9414/api/files/");
 
       // Send request to service
 
-      httpClient.SendAsync(GetRequest)
+      httpClient.SendAsync(request)
               .ContinueWith(task4 =>
               {
                 // The reply is printed from the continuation, so the ReadKey below keeps the
