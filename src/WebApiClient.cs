@@ -13,7 +13,7 @@ namespace ConsoleClient
     /// plain strings; escaped quotes are not handled. An empty array or a reply with no quotes
     /// yields an empty list.
     /// </summary>
-    static List<string> ParseArrayOfJsonObjects(string str)
+    static List<string> ParseArrayOfJsonStrings(string str)
     {
       int endQuote, beginQuote = 0;
       List<string> fileList = new List<string>();
@@ -68,7 +68,7 @@ namespace ConsoleClient
       Console.Write("\n  Get Response content: {0}\n", fileString);
 
       Console.Write("\n  Server has these files for download:");
-      List<string> fileList = ParseArrayOfJsonObjects(fileString);
+      List<string> fileList = ParseArrayOfJsonStrings(fileString);
       foreach (string file in fileList)
         Console.Write("\n    {0}", file);
       Console.WriteLine();

@@ -101,7 +101,7 @@ namespace ConsoleClient.Tests
     [Fact]
     public void ParsesTheArrayOfNames()
     {
-      var parse = Method<Func<string, List<string>>>("ParseArrayOfJsonObjects");
+      var parse = Method<Func<string, List<string>>>("ParseArrayOfJsonStrings");
 
       Assert.Empty(parse("[]"));
       Assert.Equal(new[] { "b.txt", "a.txt", "c.txt" }, parse("[\"b.txt\",\"a.txt\",\"c.txt\"]"));
