@@ -125,7 +125,7 @@ namespace ConsoleClient
         FileStream fs3 = new FileStream(filename, FileMode.Open);
         string file2 = Path.GetFileName(filename);
         form.Add(new StreamContent(fs3), "file", file2);
-        Console.Write("\n    {0}", Path.GetFileName(file2));
+        Console.Write("\n    {0}", file2);
       }
       request.Method = HttpMethod.Post;
       request.Content = form;
